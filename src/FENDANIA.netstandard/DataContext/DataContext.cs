@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace Core.PCL
+{
+    public abstract class DataContext : BindableObject
+    {
+    }
+}
