@@ -86,15 +86,15 @@ namespace FENDANIA
             return Path.Combine(Directory.CreateDirectory(Path.Combine(FileSystem.AppDataDirectory, "attachments")).FullName, id);
         }
 
-        public async Task<string> AddAttachment(Stream stream, string name, string extension)
+        public Task<string> AddAttachment(Stream stream, string name, string extension)
         {
             var id = name + extension;
             using (stream)
             using (var file = File.Create(FilePath(id)))
             {
-                await stream.CopyToAsync(file);
+                stream.CopyTo(file);
             }
-            return id;
+            return Task.FromResult(id);
         }
 
         public async Task<bool> UploadAttachment(string id)
