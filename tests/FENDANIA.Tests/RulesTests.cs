@@ -113,4 +113,72 @@ public class RulesTests
         await grid.FilterFor("");
         Assert.Equal(3, grid.Source.Count);
     }
+
+    [Fact]
+    public void GridWaitingForServerRowsShowsNoList()
+    {
+        var form = OrdersForm(6);
+        form.DataModule.Datasets[0].Records.Clear();
+        var grid = (GridDataContext)Adapter(form).DataContexts[0];
+        Assert.Null(grid.Source);
+        Assert.False(grid.ListIsVisible);
+    }
+
+    [Theory]
+    [InlineData(0, 0, null, false, true)]
+    [InlineData(1, 0, null, false, true)]
+    [InlineData(2, 0, null, false, false)]
+    [InlineData(2, 0, null, true, true)]
+    [InlineData(2, 1, null, false, true)]
+    [InlineData(2, 2, null, false, false)]
+    [InlineData(1, 0, "STATUS=D", false, false)]
+    public async Task ButtonEnabledFollowsFunctionTypeAndExpression(int functionType, int specFunctionType, string enableExpr, bool editMode, bool expected)
+    {
+        var form = OrdersForm(3);
+        form.Functions.Add(new Function { PFPFID = "detail", DSPFID = "orders", FunctionType = functionType, SpecFunctionType = specFunctionType, EnableExpr = enableExpr });
+        form.Items.Add(new FENDANIA.DataModel.Button { PFPFID = "detail" });
+        var adapter = Adapter(form);
+        if (editMode)
+        {
+            await adapter.BeginEdit();
+        }
+        Assert.Equal(expected, ((ButtonDataContext)adapter.DataContexts[1]).Enabled);
+    }
+
+    [Fact]
+    public void PickersAndDatePickersWithoutAValue()
+    {
+        var form = OrdersForm(3);
+        form.Items.Add(new Edit { DSPFID = "orders", FieldName = "STATUS", Action = "QIMobile.Picker", FontColor = "#00AA00,#AA0000" });
+        form.Items.Add(new Edit { DSPFID = "orders", FieldName = "DAY", Action = "QIMobile.DatePicker" });
+        form.Items.Add(new Edit { DSPFID = "orders", FieldName = "MEETING", Action = "QIMobile.DateTimePicker" });
+        var contexts = Adapter(form).DataContexts;
+        var picker = (PickerDataContext)contexts[1];
+        picker.Text = null;
+        Assert.Equal(0, picker.SelectedIndex);
+        Assert.Equal(Color.Default, picker.TextColor);
+        picker.SelectedIndex = 1;
+        Assert.Equal("N", picker.Text);
+        picker.SelectedIndex = 0;
+        Assert.Null(picker.Text);
+        var date = (DatePickerDataContext)contexts[2];
+        Assert.Equal("Not set", date.Format);
+        date.SelectedDate = DateTime.Now.Date;
+        Assert.Null(date.Text);
+        var dateTime = (DateTimePickerDataContext)contexts[3];
+        Assert.Equal("Not set", dateTime.TimeFormat);
+        dateTime.SelectedTime = TimeSpan.Zero;
+        Assert.Null(dateTime.Text);
+        dateTime.SelectedDate = new DateTime(2026, 1, 2);
+        Assert.Equal("2026-01-02 00:00:00", dateTime.Text);
+    }
+
+    [Fact]
+    public void MBSRequestListParsesAndSerializesRequests()
+    {
+        var list = MBSRequestList.Parse("1;weight|2;height;180.4|broken");
+        Assert.Equal(2, list.Count);
+        Assert.Equal(1, list.FullfiledCount);
+        Assert.Equal("1;weight|2;height;180", list.Serialize());
+    }
 }
