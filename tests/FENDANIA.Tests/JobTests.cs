@@ -6,7 +6,9 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -233,6 +235,22 @@ public class JobTests : IClassFixture<ServerFixture>
         await detail.SaveCommand.ExecuteAsync(null);
         Assert.Equal("document", File.ReadAllText(Path.Combine(server.Data, "attachments", id)));
         Assert.False(File.Exists(Path.Combine(FileSystem.AppDataDirectory, "attachments", id)));
+    }
+
+    [Fact]
+    public async Task OnlineAttachmentWhoseUploadTimesOutStaysOnThePhone()
+    {
+        var detail = await OpenDetail();
+        await detail.EditCommand.ExecuteAsync(null);
+        var attachment = Context<AttachmentDataContext>(detail);
+        attachment.Text = await app.QISession.AttachmentManager.AddAttachment(new MemoryStream(new byte[] { 1 }), "slow", ".pdf");
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        app.QISession.Configuration.CurrentConnection.Url = "http://" + silent.LocalEndpoint + "/";
+        await attachment.EndEdit();
+        silent.Stop();
+        Assert.True(File.Exists(Path.Combine(FileSystem.AppDataDirectory, "attachments", "slow.pdf")));
+        Assert.False(attachment.PageAdapter.OperationProgress.IsRunning);
     }
 
     [Fact]

@@ -104,7 +104,7 @@ namespace FENDANIA
                 await session.Request("attachment", id, null, new ByteArrayContent(File.ReadAllBytes(FilePath(id))));
                 return true;
             }
-            catch (HttpRequestException ex)
+            catch (System.Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
                 CorePCL.Log.WriteLine(ex.ToString());
                 return false;
