@@ -178,7 +178,7 @@ public class RulesTests
     {
         var list = MBSRequestList.Parse("1;weight|2;height;180.4|broken");
         Assert.Equal(2, list.Count);
-        Assert.Equal(1, list.FullfiledCount);
+        Assert.Equal(1, list.FulfilledCount);
         Assert.Equal("1;weight|2;height;180", list.Serialize());
     }
 }

@@ -270,7 +270,7 @@ namespace FENDANIA
             }
         }
 
-        public async Task HandleSelectedItem(string dSPFID)
+        public async Task HandleSelectedItem(string DSPFID)
         {
             if (! (await PageAdapter.ExecuteGridDefaultAction(DataItem.DSPFID, CurrentRecord)))
             {

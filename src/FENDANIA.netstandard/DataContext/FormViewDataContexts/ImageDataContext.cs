@@ -195,7 +195,7 @@ namespace FENDANIA
             {
                 return new Command(async () =>
                 {
-                    var ImageEditorPage = new ImageEditorPage
+                    var imageEditorPage = new ImageEditorPage
                     (
                         PageAdapter.Page.Title
                     )
@@ -206,28 +206,28 @@ namespace FENDANIA
                         }
                     };
 
-                    ImageEditorPage.Editor.ImageSaving += async(s,e)=>
+                    imageEditorPage.Editor.ImageSaving += async(s,e)=>
                     {
                         e.Cancel = true;
                         ImageData = GetDataFromStream(e.Stream);
-                        await ((NavigableElement)PageAdapter.Page).Navigation.PopModalAsync();
+                        await PageAdapter.Page.Navigation.PopModalAsync();
 
                     };
 
-                    var navPage = new QINavigationPage(ImageEditorPage);
+                    var navPage = new QINavigationPage(imageEditorPage);
 
-                    await ((NavigableElement)PageAdapter.Page).Navigation.PushModalAsync(navPage);
+                    await PageAdapter.Page.Navigation.PushModalAsync(navPage);
                 });
             }
         }
         #endregion
 
-        public byte[] GetDataFromStream(Stream arg)
+        public byte[] GetDataFromStream(Stream stream)
         {
-            byte[] stream_ = new byte[arg.Length];
-            Log.WriteLine(arg.Length.ToString());
-            arg.Read(stream_, 0, stream_.Length);
-            return stream_;        
+            byte[] data = new byte[stream.Length];
+            Log.WriteLine(stream.Length.ToString());
+            stream.Read(data, 0, data.Length);
+            return data;        
         }
     }
 }

@@ -28,7 +28,7 @@ namespace FENDANIA
             return result;
         }
 
-		public int FullfiledCount
+		public int FulfilledCount
 		{
             get
             {
@@ -93,7 +93,7 @@ namespace FENDANIA
                 if (Text == null) return null;
                 MBSRequestList list = MBSRequestList.Parse(Text);
 
-                return GetText("MBWBlueFulfilledMessage", list.FullfiledCount, list.Count);
+                return GetText("MBWBlueFulfilledMessage", list.FulfilledCount, list.Count);
             } }
 
 		public override async Task RaiseDataPropertiesChanged()

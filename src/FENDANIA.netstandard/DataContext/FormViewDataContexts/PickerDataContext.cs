@@ -68,10 +68,10 @@ namespace FENDANIA
                 
                 // find value index and corresponding color
 				var fieldValues = GetFieldDef().Values.Split(new string[] { "," }, StringSplitOptions.None);
-                var x = fieldValues.ToList().IndexOf(Text);
-                if (x != -1  && x < colors.Length)
+                var index = fieldValues.ToList().IndexOf(Text);
+                if (index != -1  && index < colors.Length)
                 {
-                    return Color.FromHex(colors[x]);
+                    return Color.FromHex(colors[index]);
                 }
 
                 return Color.Default;
