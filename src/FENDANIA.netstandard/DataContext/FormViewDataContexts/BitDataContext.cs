@@ -11,10 +11,6 @@ namespace FENDANIA
 
         public class BitValueConverter : IValueConverter
         {
-            public BitValueConverter()
-            {
-            }
-
             public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
                 //t = "1" / f = "0"

@@ -47,8 +47,7 @@ namespace FENDANIA
         {
             get
             {
-                var color = Color.FromHex(PageAdapter.Form.Functions.Find((f) => f.PFPFID == this.DataItem.PFPFID).FunctionColorHex);
-                return color;
+                return Color.FromHex(PageAdapter.Form.Functions.Find((f) => f.PFPFID == this.DataItem.PFPFID).FunctionColorHex);
             }
         }
 

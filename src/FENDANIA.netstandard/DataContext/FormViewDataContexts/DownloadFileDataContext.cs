@@ -62,7 +62,7 @@ namespace FENDANIA
                         var contentBytes = await httpResponse.Content.ReadAsByteArrayAsync();
                         var mediaType = httpResponse.Content.Headers.GetValues("Content-Type");
                         var contentDisposition = httpResponse.Content.Headers.GetValues("Content-Disposition");
-                        var parsed = ContentDispositionHeaderValue.Parse(string.Join(";", System.Linq.Enumerable.ToList(contentDisposition).ToArray()));
+                        var parsed = ContentDispositionHeaderValue.Parse(string.Join(";", contentDisposition));
                         var fileName = Path.GetFileName(parsed.FileName.Replace("\"", ""));
                         if (string.IsNullOrEmpty(fileName) || fileName == "." || fileName == "..")
                         {

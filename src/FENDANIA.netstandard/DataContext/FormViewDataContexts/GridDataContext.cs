@@ -181,11 +181,10 @@ namespace FENDANIA
         {
             get
             {
-                Record r = CurrentRecord;
                 if (mSource == null)
                     return null;
                 else
-                    return mSource.ToList().Find(s => s.Record == r);
+                    return mSource.Find(s => s.Record == CurrentRecord);
             }
             set
             {
@@ -260,7 +259,6 @@ namespace FENDANIA
 
         public Function GetShowDetailFunction(Record r)
         {
-            string pFID = PageAdapter.Form.PFID;
             List<Function> functions = PageAdapter.Form.Functions.FindAll(f=> f.DSPFID == DataItem.DSPFID);
             if (functions != null)
             {

@@ -32,7 +32,7 @@ namespace FENDANIA
             {
                 List<String> result = new List<string>();
                 result.Add(Localization.GetText("NullPickerValue"));
-                result.AddRange(captions.ToList());
+                result.AddRange(captions);
 
                 return result;
             }
@@ -64,7 +64,7 @@ namespace FENDANIA
                     return Color.Default;
                 
                 // expects a list of colors correspondning to values in the same order
-                var colors = DataItem.FontColor.ToString().Split(',');
+                var colors = DataItem.FontColor.Split(',');
                 
                 // find value index and corresponding color
 				var fieldValues = GetFieldDef().Values.Split(new string[] { "," }, StringSplitOptions.None);
