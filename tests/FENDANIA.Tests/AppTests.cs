@@ -15,12 +15,12 @@ using Xamarin.Forms;
 using Xunit;
 using ZXing.Net.Mobile.Forms;
 
-public class JobTests : IClassFixture<ServerFixture>
+public class AppTests : IClassFixture<ServerFixture>
 {
     private readonly ServerFixture server;
     private readonly App app;
 
-    public JobTests(ServerFixture server)
+    public AppTests(ServerFixture server)
     {
         this.server = server;
         server.Reset();
